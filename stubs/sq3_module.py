@@ -4,7 +4,8 @@
 Opens a pseudo-terminal and links it as COM<port> in the working directory, where Mono's
 SerialPort looks for the port name "COM<port>". It answers each carriage-return-ended command
 that DownloadDlg and UploadDlg send, and keeps the module's state while it runs:
-  $10<pin><macro><ms><d0><d1>  stores an entry of one of the 32 pins and answers 00 (FF otherwise)
+  $10<pin><macro><ms><d0><d1>  stores an entry of one of the 32 pins and answers 00 (FF otherwise);
+                               $10 without an entry, such as $1080, gets no answer
   $90<pin>                     answers the 18 hex characters stored, or the pin with time FFFFFFFF
   $12<id><mode> / $92          stores / answers the 4-character id and 2-character mode code
   $15<reg><value> / $95<reg>   stores / answers a register, such as the timeout at 00
@@ -23,7 +24,9 @@ def answer(cmd, pins, regs):
         return "SQ3 stand-in 1.0"
     if cmd == "*IDN?":
         return "SQ3 firing module stand-in"
-    if cmd.startswith("$10") and len(cmd) >= 21:
+    if cmd.startswith("$10"):
+        if len(cmd) < 21:
+            return None
         pin = int(cmd[3:5], 16)
         if pin >= PINS:
             return "FF"
@@ -57,7 +60,9 @@ def main():
         for byte in os.read(master, 256):
             if byte == 0x0D:
                 cmd = line.decode("ascii", "replace").strip("\x1b\n ")
-                os.write(master, (answer(cmd, pins, regs) + "\r").encode("ascii"))
+                reply = answer(cmd, pins, regs)
+                if reply is not None:
+                    os.write(master, (reply + "\r").encode("ascii"))
                 line = b""
             else:
                 line += bytes([byte])
