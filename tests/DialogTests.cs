@@ -1,21 +1,19 @@
 /*
- * Runs the download and upload dialogs as the program does, against the SQ3 module stand-in
+ * Runs the download and upload jobs through the program's Main, against the SQ3 module stand-in
  * (stubs/sq3_module.py) linked as COM3 in the working directory, and reads what they show.
  */
-using System.ComponentModel;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using log4net;
 using Xunit;
 
 namespace ComDownloader.Tests
 {
     public class DialogTests
     {
-        static readonly ILog Log = LogManager.GetLogger(typeof(DialogTests));
         const string Settings = "9600,N,8,1";
         const string Example = "10,2,0,3000\n3,5,1500\n1,2,250\n";
 
@@ -31,35 +29,44 @@ namespace ComDownloader.Tests
             return dlg.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dlg);
         }
 
-        // Shows the dialog until its worker ends, closing any message box it raises on the way,
-        // and returns the label text followed by the list lines.
-        static string[] Run(Form dlg)
+        // Runs Program.Main with the given arguments. Once the dialog's worker has ended, shown by
+        // the Close button or the red bar that SetError leaves, it returns the label text followed
+        // by the list lines, closing the dialog and any message box on the way; null if no dialog.
+        static string[] Run(params string[] args)
         {
-            ((BackgroundWorker)Control(dlg, "backgroundWorker1")).RunWorkerCompleted +=
-                (s, e) => dlg.BeginInvoke((MethodInvoker)dlg.Close);
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            string[] shown = null;
             var closer = new System.Windows.Forms.Timer { Interval = 300 };
             closer.Tick += (s, e) =>
             {
-                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != dlg).ToArray())
-                    box.BeginInvoke((MethodInvoker)box.Close);
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+                {
+                    if (form is DownloadDlg || form is UploadDlg)
+                    {
+                        if (((Button)Control(form, "btnCancel")).Text != "Close"
+                            && ((ProgressBar)Control(form, "progressBar1")).ForeColor != Color.Red)
+                            continue;
+                        shown = new[] { ((Label)Control(form, "labelMessage")).Text }
+                            .Concat(((ListBox)Control(form, "listOutput")).Items.Cast<string>()).ToArray();
+                    }
+                    form.BeginInvoke((MethodInvoker)form.Close);
+                }
             };
             closer.Start();
-            dlg.ShowDialog();
+            typeof(DownloadDlg).Assembly.GetType("ComDownloader.Program")
+                .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
             closer.Stop();
-            return new[] { ((Label)Control(dlg, "labelMessage")).Text }
-                .Concat(((ListBox)Control(dlg, "listOutput")).Items.Cast<string>()).ToArray();
+            return shown;
         }
 
         static string[] Download(string text, string port = "3", string settings = Settings)
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            return Run(new DownloadDlg(Log, "SQ3", WriteFile(text), port, settings));
+            return Run("SQ3", WriteFile(text), port, settings);
         }
 
         static string[] Upload(string settings = Settings)
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            return Run(new UploadDlg(Log, "SQ3Upload", "3", settings));
+            return Run("SQ3Upload", "3", settings);
         }
 
         [Fact]
@@ -90,8 +97,9 @@ namespace ComDownloader.Tests
         }
 
         [Fact]
-        public void BadSettingsStopBothJobsBeforeThePortOpens()
+        public void BadArgumentsStopBothJobsBeforeThePortOpens()
         {
+            Assert.Null(Run("SQ3", "\"missing.csv\"", "3", Settings));
             Assert.Equal("Handshake (Qnot a valid value!", Download(Example, settings: "9600,Q,8,1")[0]);
             Assert.Equal("Baud rate (fastnot a valid number!", Upload("fast,N,8,1")[0]);
         }
