@@ -153,9 +153,8 @@ namespace ComDownloader
 
             retVal[0] = 0;
 
-            // With a fixed size, one Read call fills at most msgSize bytes; SerialPort.Read may
-            // return fewer, and the unfilled tail stays zero. A timeout or other error returns
-            // null.
+            // With a fixed size, Read is called until msgSize bytes have come, since
+            // SerialPort.Read may return fewer. A timeout or other error returns null.
             if (msgSize != -1)
             {
                 // read until we receive enough characters
@@ -164,7 +163,8 @@ namespace ComDownloader
 
                 try
                 {
-                    ComPort.Read(retVal, 0, msgSize);
+                    for (int n = 0; n < msgSize; )
+                        n += ComPort.Read(retVal, n, msgSize - n);
                 }
                 catch
                 {
@@ -179,11 +179,11 @@ namespace ComDownloader
                 try
                 {
                     // Reads one byte per call into position i and zeroes the next slot. The loop
-                    // stops when byte 0 is a carriage return, after 254 bytes, or when a Read
-                    // throws. A timeout is swallowed here, so the bytes read so far are returned.
+                    // stops after a carriage return, after 254 bytes, or when a Read throws. A
+                    // timeout is swallowed here, so the bytes read so far are returned.
                     int i = 0;
  
-                    while (retVal[0] != 0x0D && i < 254)
+                    while ((i == 0 || retVal[i - 1] != 0x0D) && i < 254)
                     {
                         ComPort.Read (retVal,i++, 1);
                         retVal[i] = 0;

@@ -124,8 +124,8 @@ namespace ComDownloader
 
         private void btnCancel_Click(object sender, EventArgs e)
         {
-            // CancelAsync only sets CancellationPending; the dialog closes at once, whatever step
-            // the worker is on.
+            // CancelAsync only sets CancellationPending; the dialog closes at once, and the worker
+            // stops before its next entry.
             backgroundWorker1.CancelAsync();
 
             DialogResult = DialogResult.Cancel;
@@ -225,6 +225,9 @@ namespace ComDownloader
         {
             Log.Info("Starting Download of " + inFile);
 
+            DownloadCOM COMMgr = null;
+            StreamReader inputLine = null;
+
             try
             {
                 // Needs at least four fields. With fewer, an indexer below throws and the catch at
@@ -282,7 +285,7 @@ namespace ComDownloader
 
                 Message  ("Opening COM Manager...");
 
-                DownloadCOM COMMgr = new DownloadCOM();
+                COMMgr = new DownloadCOM();
 
                 COMMgr.cpPortName  = port;
                 COMMgr.cpBaudRate  = baudRate;
@@ -318,7 +321,7 @@ namespace ComDownloader
                 int      fileSize = (int)fileInfo.Length;
                 int      filePos = 0;
 
-                StreamReader inputLine = new StreamReader(inFile);
+                inputLine = new StreamReader(inFile);
 
                 backgroundWorker1.ReportProgress(10);
 
@@ -391,6 +394,8 @@ namespace ComDownloader
 
                 while ((inLine = inputLine.ReadLine()) != null)
                 {
+                    if (backgroundWorker1.CancellationPending) return;
+
                     // Each data line is pin,macro,firingMs in decimal; a missing field or a
                     // non-number throws and is reported as Download FAILED. The ReadLine above has
                     // already taken the header line, so the header is never sent as an entry.
@@ -521,6 +526,8 @@ namespace ComDownloader
 
                 }
 
+                if (backgroundWorker1.CancellationPending) return;
+
                 // The run parameters
 
                 string[] hdrParams = hdr.Split(',');
@@ -581,8 +588,8 @@ namespace ComDownloader
 
             Log.Info("Download Done, closing file.");
 
-            // The early returns above skip both Close calls; in that case only DownloadCOM's
-            // finalizer closes the port.
+            // The early returns above skip both Close calls; the finally below then closes the
+            // file and the port.
             inputLine.Close();
 
 
@@ -599,6 +606,11 @@ namespace ComDownloader
                 SetError("Download FAILED!");
                 Log.Error("Exception: ", excep);
                 return;
+            }
+            finally
+            {
+                if (inputLine != null) inputLine.Close();
+                if (COMMgr != null) COMMgr.Close();
             }
 
             // Reached only on success, because every failure path returns; the Cancel button then

@@ -2,8 +2,8 @@
  * Reads the first command-line argument as a mode and opens the matching modal dialog. For SQ3 it
  * first checks that the input file exists. It then shows a DownloadDlg that sends the file over
  * the serial port. SQ3Upload shows an UploadDlg with only the port and serial settings. Both
- * dialogs get the logger built in the static constructor. Any other first argument ends the
- * program without showing a window.
+ * dialogs get the logger built in the static constructor. Any other first argument, or too few
+ * arguments, ends the program without showing a window.
  */
 using System;
 using System.IO;
@@ -52,10 +52,10 @@ namespace ComDownloader
 
             // SQ3 expects type, input file, port number and serial settings. SQ3Upload expects
             // type, port number and serial settings.
-            string type     = Utilities.RemoveQuotes(args[0]);
+            string type     = args.Length > 0 ? Utilities.RemoveQuotes(args[0]) : "";
 
 
-            if (type == "SQ3")
+            if (type == "SQ3" && args.Length > 3)
             {
                 string inFile   = Utilities.RemoveQuotes(args[1]);
                 string port     = Utilities.RemoveQuotes(args[2]);
@@ -73,7 +73,7 @@ namespace ComDownloader
                 DownloadDlg DownloadPrgDlg = new DownloadDlg(Log, type, inFile, port, comparams);
                 DownloadPrgDlg.ShowDialog();
             }
-            else if (type == "SQ3Upload")
+            else if (type == "SQ3Upload" && args.Length > 2)
             {
                 string port = Utilities.RemoveQuotes(args[1]);
                 string comparams = Utilities.RemoveQuotes(args[2]);

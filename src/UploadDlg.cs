@@ -147,6 +147,7 @@ namespace ComDownloader
                                                          _sender , DoWorkEventArgs
                                                                    _e )
         {
+            DownloadCOM com = null;
             try
                 {
                 // Example: 9600,N,8,1 gives baud 9600, no handshake, 8 data bits and 1 stop bit.
@@ -190,7 +191,7 @@ namespace ComDownloader
                     }
 
                 Message ( "Opening COM Manager..." );
-                DownloadCOM com = new DownloadCOM ( );
+                com = new DownloadCOM ( );
                 com.cpPortName  = port;
                 com.cpBaudRate  = baudrate;
                 com.cpDataBits  = databits;
@@ -302,6 +303,7 @@ namespace ComDownloader
                 // from 20 to 82 over the 32 pins.
                 for (int i = 0; i < 32; ++i)
                     {
+                    if ( backgroundWorker1.CancellationPending ) return;
                     string val = string.Format ( "{0:X2}" , i );
                     msg = "$90" + val;
                     Log.Info ( "Validate line: " + msg );
@@ -349,8 +351,9 @@ namespace ComDownloader
 
                 backgroundWorker1.ReportProgress ( 99 );
                 Log.Info ( "Upload Done, closing comport manager." );
-                // The port is closed here only when every step has succeeded; the completion
-                // message, the Close button text and the beep follow outside the try.
+                // The port is closed here when every step has succeeded, and by the finally below
+                // otherwise; the completion message, the Close button text and the beep follow
+                // outside the try.
                 com.Close ( );
                 }
             catch (Exception _except)
@@ -360,6 +363,10 @@ namespace ComDownloader
                 SetError ( "Upload FAILED!" );
                 Log.Error ( "Exception: ", _except );
                 return;
+                }
+            finally
+                {
+                if ( com != null ) com.Close ( );
                 }
 
             Message ( "Reading completed with with no errors!" );

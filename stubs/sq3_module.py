@@ -10,10 +10,14 @@ that DownloadDlg and UploadDlg send, and keeps the module's state while it runs:
   $12<id><mode> / $92          stores / answers the 4-character id and 2-character mode code
   $15<reg><value> / $95<reg>   stores / answers a register, such as the timeout at 00
   v, *IDN?                     answer a version and an identity line; anything else answers 00
+Replies the program leaves unread are dropped when it closes the port, as a serial port starts
+empty when it is opened again.
 Usage: python3 stubs/sq3_module.py [port]   (default 3)
 """
 import os
 import sys
+import termios
+import time
 import tty
 
 PINS = 32
@@ -53,11 +57,22 @@ def main():
     tty.setraw(slave)
     if os.path.lexists(link):
         os.remove(link)
-    os.symlink(os.ttyname(slave), link)
+    name = os.ttyname(slave)
+    os.close(slave)
+    os.symlink(name, link)
     print("SQ3 stand-in on " + link, flush=True)
     pins, regs, line = {}, {}, b""
     while True:
-        for byte in os.read(master, 256):
+        try:
+            data = os.read(master, 256)
+        except OSError:
+            # No one has the port open: drop the replies that are still queued for it.
+            unread = os.open(name, os.O_RDWR | os.O_NOCTTY | os.O_NONBLOCK)
+            termios.tcflush(unread, termios.TCIFLUSH)
+            os.close(unread)
+            time.sleep(0.05)
+            continue
+        for byte in data:
             if byte == 0x0D:
                 cmd = line.decode("ascii", "replace").strip("\x1b\n ")
                 reply = answer(cmd, pins, regs)
