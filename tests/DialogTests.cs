@@ -48,7 +48,8 @@ namespace ComDownloader.Tests
         static bool PortHeld()
         {
             Thread.Sleep(1000);
-            return Directory.GetFiles("/proc/self/fd").Any(fd => Link(fd) == Link("COM3"));
+            string port = Link("COM3");
+            return Directory.GetFiles("/proc/self/fd").Any(fd => Link(fd) == port);
         }
 
         // Runs Program.Main with the given arguments. Once the dialog's worker has ended, shown by
