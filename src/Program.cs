@@ -78,8 +78,8 @@ namespace ComDownloader
                 string port = Utilities.RemoveQuotes(args[1]);
                 string comparams = Utilities.RemoveQuotes(args[2]);
 
-                UploadDlg DownloadPrgDlg = new UploadDlg(Log, type, port, comparams);
-                DownloadPrgDlg.ShowDialog();
+                UploadDlg UploadPrgDlg = new UploadDlg(Log, type, port, comparams);
+                UploadPrgDlg.ShowDialog();
             }
         }
     } // Program
