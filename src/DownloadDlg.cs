@@ -226,7 +226,7 @@ namespace ComDownloader
             Log.Info("Starting Download of " + inFile);
 
             DownloadCOM COMMgr = null;
-            StreamReader inputLine = null;
+            StreamReader inputFile = null;
 
             try
             {
@@ -321,7 +321,7 @@ namespace ComDownloader
                 int      fileSize = (int)fileInfo.Length;
                 int      filePos = 0;
 
-                inputLine = new StreamReader(inFile);
+                inputFile = new StreamReader(inFile);
 
                 backgroundWorker1.ReportProgress(10);
 
@@ -386,13 +386,13 @@ namespace ComDownloader
 
                 // Read the file header (used after the macro data)
                     
-                string hdr = inputLine.ReadLine();
+                string hdr = inputFile.ReadLine();
                 string inLine;
 
 
                 // The macro data
 
-                while ((inLine = inputLine.ReadLine()) != null)
+                while ((inLine = inputFile.ReadLine()) != null)
                 {
                     if (backgroundWorker1.CancellationPending) return;
 
@@ -590,7 +590,7 @@ namespace ComDownloader
 
             // The early returns above skip both Close calls; the finally below then closes the
             // file and the port.
-            inputLine.Close();
+            inputFile.Close();
 
 
             Log.Info("Download Done, closing comport manager.");
@@ -609,7 +609,7 @@ namespace ComDownloader
             }
             finally
             {
-                if (inputLine != null) inputLine.Close();
+                if (inputFile != null) inputFile.Close();
                 if (COMMgr != null) COMMgr.Close();
             }
 
