@@ -450,7 +450,7 @@ namespace ComDownloader
 
                     // Progress
 
-                    progressValue = (int) ((( (double) filePos / (double) fileSize) * 70.0) + 20);
+                    progressValue = (int) ((( (double) filePos / fileSize) * 70.0) + 20);
 
                     backgroundWorker1.ReportProgress(progressValue);
 
